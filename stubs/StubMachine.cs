@@ -153,9 +153,7 @@ namespace System.Management
                     returnValue = Install((string)inParameters["PackageLocation"]);
                     break;
                 case "Win32_Product.Uninstall":
-                    var products = ReadLines(FileOf("Win32_Product")).ToList();
-                    products.Remove(target.Line);
-                    File.WriteAllLines(FileOf("Win32_Product"), products);
+                    ChangeProducts(products => products.Remove(target.Line));
                     returnValue = 0;
                     break;
                 case "StdRegProv.GetDWORDValue":
@@ -199,10 +197,15 @@ namespace System.Management
             {
                 return 1620;
             }
-            var products = ReadLines(FileOf("Win32_Product")).ToList();
-            products.Add("Name=" + name + "|Version=" + version);
-            File.WriteAllLines(FileOf("Win32_Product"), products);
+            ChangeProducts(products => products.Add("Name=" + name + "|Version=" + version));
             return 0;
+        }
+
+        void ChangeProducts(Action<List<string>> change)
+        {
+            var products = ReadLines(FileOf("Win32_Product")).ToList();
+            change(products);
+            File.WriteAllLines(FileOf("Win32_Product"), products);
         }
 
         static uint CreateProcess(string commandLine, string directory, ManagementBaseObject result)
