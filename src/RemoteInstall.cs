@@ -180,10 +180,11 @@ namespace AutoMate.AgentDeployWizard
             connection.Authentication = AuthenticationLevel.Default;
             connection.Impersonation = ImpersonationLevel.Impersonate;
 
-            // With no domain, the account is treated as local to the target, e.g. "PC01\admin".
+            // With no domain, a bare account is treated as local to the target, e.g. "PC01\admin";
+            // one that already names its domain ("CORP\bob" or "bob@corp") is kept as given.
             if ((domainName == null) || (domainName == string.Empty))
             {
-                connection.Username = computerName + @"\" + userName;
+                connection.Username = (userName.IndexOf("@") >= 0 || userName.IndexOf("\\") >= 0) ? userName : computerName + @"\" + userName;
                 connection.Authority = null;
                 connection.Password = password;
             }
@@ -307,6 +308,7 @@ namespace AutoMate.AgentDeployWizard
             }
             catch (Exception error)
             {
+                result = UninstallResult.Fail;
                 Status = RemoteMachineName + " : " + error.Message;
             }
             return result;

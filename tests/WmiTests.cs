@@ -93,9 +93,10 @@ public class WmiTests : TargetMachines
         Assert.False(Install.IsWMIInstalled(Target, "CORP", "admin", "wrong"));
         Assert.Equal(Target + " : " + R.Status_Error_BadCredentials, Install.Status);
 
-        // With no domain the account is the target's own.
-        Write(Target, "accounts.txt", @"TARGET\local=pass");
+        // With no domain a bare account is the target's own; one naming its domain is kept.
         Write(Target, "Win32_Product.txt");
+        Assert.True(Install.IsWMIInstalled(Target, "", @"CORP\admin", "secret"));
+        Write(Target, "accounts.txt", @"TARGET\local=pass");
         Assert.True(Install.IsWMIInstalled(Target, "", "local", "pass"));
     }
 }
