@@ -69,11 +69,11 @@ namespace AutoMate.AgentDeployWizard
                     RaiseStatusUpdated(Status);
 
                     var connectionTimeout = new TimeSpan(0, 3, 0);
-                    var WMIClassName = @"\root\cimv2";
+                    var WMINamespace = @"\root\cimv2";
 
                     // The WMI connection is opened only after the copy, so a bad WMI login still
                     // leaves the copied package on the target until the drive is unmapped.
-                    ConnectRemoteComputer(RemoteMachineName, domainName, username, password, connectionTimeout, WMIClassName);
+                    ConnectRemoteComputer(RemoteMachineName, domainName, username, password, connectionTimeout, WMINamespace);
                     Status = string.Format(AutoMate.Resources.SMC.AgentDeployWizard.R.Status_Installing, RemoteMachineName);
 
                     RaiseStatusUpdated(Status);
@@ -174,7 +174,7 @@ namespace AutoMate.AgentDeployWizard
         /// InstallProduct, CreateProcess, or the agent and .NET checks are called, because each of
         /// them reads m_WorkingNamespace.
         /// </summary>
-        internal void ConnectRemoteComputer(string computerName, string domainName, string userName, string password, TimeSpan connectionTimeout, string WMIClassName)
+        internal void ConnectRemoteComputer(string computerName, string domainName, string userName, string password, TimeSpan connectionTimeout, string WMINamespace)
         {
             var connection = new ConnectionOptions();
             connection.Authentication = AuthenticationLevel.Default;
@@ -225,7 +225,7 @@ namespace AutoMate.AgentDeployWizard
             connection.Timeout = connectionTimeout;
             connection.EnablePrivileges = true;
             m_WorkingNamespace = new ManagementScope();
-            m_WorkingNamespace.Path = new ManagementPath(@"\\" + computerName + WMIClassName);
+            m_WorkingNamespace.Path = new ManagementPath(@"\\" + computerName + WMINamespace);
             m_WorkingNamespace.Options = connection;
             try
             {
@@ -301,9 +301,9 @@ namespace AutoMate.AgentDeployWizard
             try
             {
                 var connectionTimeout = new TimeSpan(0, 3, 0);
-                var WMIClassName = @"\root\cimv2";
+                var WMINamespace = @"\root\cimv2";
 
-                ConnectRemoteComputer(RemoteMachineName, domainName, username, password, connectionTimeout, WMIClassName);
+                ConnectRemoteComputer(RemoteMachineName, domainName, username, password, connectionTimeout, WMINamespace);
                 result = UninstallAgent(RemoteMachineName);
             }
             catch (Exception error)
@@ -374,9 +374,9 @@ namespace AutoMate.AgentDeployWizard
                 var connectionTimeout = new TimeSpan(0, 3, 0);
                 // StdRegProv is in root\default, not root\cimv2, so this connection replaces the
                 // scope set up by any earlier check.
-                var WMIClassName = @"\root\default";
+                var WMINamespace = @"\root\default";
 
-                ConnectRemoteComputer(RemoteMachineName, domainName, username, password, connectionTimeout, WMIClassName);
+                ConnectRemoteComputer(RemoteMachineName, domainName, username, password, connectionTimeout, WMINamespace);
 
                 var tClass = new ManagementClass(m_WorkingNamespace,
                                                 new ManagementPath("StdRegProv"),
@@ -412,9 +412,9 @@ namespace AutoMate.AgentDeployWizard
                 RaiseStatusUpdated(Status);
 
                 var connectionTimeout = new TimeSpan(0, 3, 0);
-                var WMIClassName = @"\root\cimv2";
+                var WMINamespace = @"\root\cimv2";
 
-                ConnectRemoteComputer(RemoteMachineName, domainName, username, password, connectionTimeout, WMIClassName);
+                ConnectRemoteComputer(RemoteMachineName, domainName, username, password, connectionTimeout, WMINamespace);
 
                 SelectQuery query = new SelectQuery("SELECT * FROM  Win32_OperatingSystem"); //simple query  
                 ManagementObjectSearcher searcher = new ManagementObjectSearcher(m_WorkingNamespace, query);
@@ -478,9 +478,9 @@ namespace AutoMate.AgentDeployWizard
                 RaiseStatusUpdated(Status);
 
                 var connectionTimeout = new TimeSpan(0, 3, 0);
-                var WMIClassName = @"\root\DEFAULT";
+                var WMINamespace = @"\root\DEFAULT";
 
-                ConnectRemoteComputer(RemoteMachineName, domainName, username, password, connectionTimeout, WMIClassName);
+                ConnectRemoteComputer(RemoteMachineName, domainName, username, password, connectionTimeout, WMINamespace);
 
                 int version = GetDotNetVersionInstalled();
                 // A Release value of at least 528040 means .NET Framework 4.8 or later. A missing
@@ -510,9 +510,9 @@ namespace AutoMate.AgentDeployWizard
                 RaiseStatusUpdated(Status);
 
                 var connectionTimeout = new TimeSpan(0, 3, 0);
-                var WMIClassName = @"\root\cimv2";
+                var WMINamespace = @"\root\cimv2";
 
-                ConnectRemoteComputer(RemoteMachineName, domainName, username, password, connectionTimeout, WMIClassName);
+                ConnectRemoteComputer(RemoteMachineName, domainName, username, password, connectionTimeout, WMINamespace);
 
                 if (!m_WorkingNamespace.IsConnected)
                     throw new InvalidOperationException("Object is not bound to WMI namespace. Use one of Connect methods before this operation.");
@@ -546,8 +546,8 @@ namespace AutoMate.AgentDeployWizard
                 RaiseStatusUpdated(Status);
 
                 var connectionTimeout = new TimeSpan(0, 3, 0);
-                var WMIClassName = @"\root\cimv2";
-                ConnectRemoteComputer(ipAddress, domainName, username, password, connectionTimeout, WMIClassName);
+                var WMINamespace = @"\root\cimv2";
+                ConnectRemoteComputer(ipAddress, domainName, username, password, connectionTimeout, WMINamespace);
                 string csName = string.Empty;
                 if (m_WorkingNamespace.IsConnected)
                 {
@@ -581,9 +581,9 @@ namespace AutoMate.AgentDeployWizard
                 RaiseStatusUpdated(Status);
 
                 var connectionTimeout = new TimeSpan(0, 3, 0);
-                var WMIClassName = @"\root\cimv2";
+                var WMINamespace = @"\root\cimv2";
 
-                ConnectRemoteComputer(RemoteMachineName, domainName, username, password, connectionTimeout, WMIClassName);
+                ConnectRemoteComputer(RemoteMachineName, domainName, username, password, connectionTimeout, WMINamespace);
                 // The version is cleared only once the connection succeeds; on a connect failure
                 // the caller's value is left as it was.
                 installedVersion = string.Empty; // reset if something happen...
