@@ -328,15 +328,13 @@ namespace AutoMate.AgentDeployWizard
 
             var managementObjectCollection = GetManagementObjectCollectionForAgentsInstalled();
 
-            var productDescription = AGENT_PRODUCT_NAME;
-
             foreach (ManagementObject mBo in managementObjectCollection)
             {
                 try
                 {
                     if (mBo != null && mBo.Path.ClassName == "Win32_Product")
                     {
-                        Status = string.Format(AutoMate.Resources.SMC.AgentDeployWizard.R.Status_UnInstalling, productDescription, RemoteMachineName);
+                        Status = string.Format(AutoMate.Resources.SMC.AgentDeployWizard.R.Status_UnInstalling, AGENT_PRODUCT_NAME, RemoteMachineName);
                         RaiseStatusUpdated(Status);
                         uint err = (uint)mBo.InvokeMethod("Uninstall", null);
                         if (err == 0)
@@ -381,8 +379,7 @@ namespace AutoMate.AgentDeployWizard
                 var tClass = new ManagementClass(m_WorkingNamespace,
                                                 new ManagementPath("StdRegProv"),
                                                 new ObjectGetOptions());
-                ManagementBaseObject inParams = null;
-                inParams = tClass.GetMethodParameters("GetStringValue");
+                ManagementBaseObject inParams = tClass.GetMethodParameters("GetStringValue");
                 inParams["sSubKeyName"] = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\KB943232-v2";
                 inParams["sValueName"] = "DisplayName";
                 ManagementBaseObject ret = tClass.InvokeMethod("GetStringValue", inParams, null);
@@ -660,10 +657,6 @@ namespace AutoMate.AgentDeployWizard
                                                 new ManagementPath("StdRegProv"),
                                                 new ObjectGetOptions());
 
-            var tClass1 = new ManagementClass(m_WorkingNamespace,
-                                                new ManagementPath("StdRegProv"),
-                                                new ObjectGetOptions());
-
             ManagementBaseObject inParams = null;
             ManagementBaseObject inParams1 = null;
             try
@@ -685,7 +678,7 @@ namespace AutoMate.AgentDeployWizard
                 {
                     try
                     {
-                        inParams1 = tClass1.GetMethodParameters("GetDWORDValue");
+                        inParams1 = tClass.GetMethodParameters("GetDWORDValue");
                     }
                     catch (Exception error)
                     {
@@ -693,7 +686,7 @@ namespace AutoMate.AgentDeployWizard
                     }
                     inParams1["sSubKeyName"] = @"SOFTWARE\Microsoft\NET Framework Setup\NDP\v4\Full";
                     inParams1["sValueName"] = "Release";
-                    ManagementBaseObject ret1 = tClass1.InvokeMethod("GetDWORDValue", inParams1, null);
+                    ManagementBaseObject ret1 = tClass.InvokeMethod("GetDWORDValue", inParams1, null);
                     resultCode = ret1.Properties["uValue"].Value.ToString();
                     version = Convert.ToInt32(resultCode);
                 }
@@ -711,9 +704,8 @@ namespace AutoMate.AgentDeployWizard
             // Select statement like the following  "SELECT * FROM Win32_Product WHERE Name like '{0}%' AND Version like '{1}%' "
             var query = "SELECT * FROM Win32_Product WHERE Name LIKE '{0}%' AND Version LIKE '" + AGENT_VERSION.Substring(0, AGENT_VERSION.IndexOf('.')) + "%'";
 
-            var productDescription = AGENT_PRODUCT_NAME;
             // Format the query to find the agent
-            string formattedQuery = string.Format(query, productDescription);
+            string formattedQuery = string.Format(query, AGENT_PRODUCT_NAME);
             var searcher = new ManagementObjectSearcher(m_WorkingNamespace, new SelectQuery(formattedQuery));
             return searcher.Get();
         }
